@@ -40,7 +40,7 @@ namespace SupportConsole.Core
         /// 번호에 숫자가 없으면 null.</summary>
         public static string BuildArguments(string rustdeskId, string password = null)
         {
-            string digits = Digits(rustdeskId);
+            string digits = Fmt.Digits(rustdeskId);
             if (digits.Length == 0) return null;
             if (string.IsNullOrEmpty(password)) return "--connect " + digits;
             return "--connect " + digits + " --password \"" + Uri.EscapeDataString(password) + "\"";
