@@ -107,7 +107,7 @@ namespace SupportConsole.Core.Tests
 
             Assert.Null(RustDesk.BuildArguments("abc"));
             Assert.Equal("--connect 123456", RustDesk.BuildArguments("123-456"));
-            Assert.Contains("번호", RustDesk.Launch(대역, "abc"));
+            Assert.Contains("번호가 올바르지 않습니다", RustDesk.Launch(대역, "abc"));
             Assert.Contains("찾을 수 없습니다", RustDesk.Launch(Path.Combine(폴더, "없다.exe"), "123456789"));
             Assert.Null(RustDesk.본체띄우기(도우미.대역놓기(폴더, "rustdesk.exe")));
             Thread.Sleep(500);
