@@ -56,8 +56,9 @@ namespace SupportConsole.Core.Tests
 
     public static class 도우미
     {
-        /// <summary>시험에서 만든 도장 열쇠. 공개 반쪽은 열쇠.ToXmlString(false).</summary>
+        /// <summary>시험에서 만든 도장 열쇠와 그 공개 반쪽.</summary>
         public static readonly RSA 열쇠 = RSA.Create(2048);
+        public static readonly string 공개열쇠 = 열쇠.ToXmlString(false);
 
         public static string 임시폴더()
         {

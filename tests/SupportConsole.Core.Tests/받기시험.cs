@@ -12,7 +12,6 @@ namespace SupportConsole.Core.Tests
 {
     public class 받기시험 : IDisposable
     {
-        private static readonly string 공개 = 도우미.열쇠.ToXmlString(false);
         private static readonly string 지문 = new string('a', 64);
         private readonly 시험서버 서버 = new 시험서버();
         private readonly string 자료 = 도우미.임시폴더();
@@ -29,7 +28,7 @@ namespace SupportConsole.Core.Tests
         {
             서버.답들[RustDeskFetch.쪽지길] = (200, Encoding.UTF8.GetBytes(도우미.쪽지글(" 1.2.3 ", 10, 지문.ToUpperInvariant())));
 
-            var 결과 = await RustDeskFetch.쪽지받기(서버.주소 + "/api/", CancellationToken.None, 공개);
+            var 결과 = await RustDeskFetch.쪽지받기(서버.주소 + "/api/", CancellationToken.None, 도우미.공개열쇠);
 
             Assert.Equal(("1.2.3", 10L, 지문), (결과.쪽지.판, 결과.쪽지.크기, 결과.쪽지.지문));
             Assert.Equal(서버.주소 + RustDeskFetch.쪽지길, RustDeskFetch.쪽지주소(서버.주소 + "/API"));
@@ -53,12 +52,12 @@ namespace SupportConsole.Core.Tests
             foreach (var 경우 in 경우들)
             {
                 서버.답들[경우.길] = (경우.상태, Encoding.UTF8.GetBytes(경우.글));
-                var 결과 = await RustDeskFetch.쪽지받기(서버.주소 + 경우.길, TimeSpan.FromSeconds(10), 공개, RustDeskFetch.도장글, CancellationToken.None);
+                var 결과 = await RustDeskFetch.쪽지받기(서버.주소 + 경우.길, TimeSpan.FromSeconds(10), 도우미.공개열쇠, RustDeskFetch.도장글, CancellationToken.None);
                 Assert.Null(결과.쪽지);
                 Assert.False(string.IsNullOrEmpty(결과.기록줄), 경우.길);
                 Assert.Equal(경우.도장틀림, 결과.도장틀림);
             }
-            var 빈주소 = await RustDeskFetch.쪽지받기(" ", CancellationToken.None, 공개);
+            var 빈주소 = await RustDeskFetch.쪽지받기(" ", CancellationToken.None, 도우미.공개열쇠);
             Assert.Equal((null, "서버 주소가 비어 있다"), (빈주소.쪽지, 빈주소.기록줄));
         }
 

@@ -23,19 +23,18 @@ namespace SupportConsole.Core.Tests
             var 파일 = new FileInfo(내자리);
             string 맞는쪽지 = 글파일("맞는.json", 도우미.쪽지글("1.2.3", 파일.Length, RustDeskFetch.지문구하기(내자리)));
             string 딴쪽지 = 글파일("딴.json", 도우미.쪽지글("1.2.3", 파일.Length, new string('b', 64)));
-            string 공개 = 도우미.열쇠.ToXmlString(false);
             int 실행(string 공개열쇠, params string[] args) => 켜짐시험.실행(args, "1.2.3", 내자리, 공개열쇠, RustDeskFetch.쪽지읽기);
 
             Assert.True(켜짐시험.켜졌나(new[] { "--START-CHECK", "1.2.3" }));
             Assert.False(켜짐시험.켜졌나(new string[0]));
-            Assert.Equal(켜짐시험.맞음, 실행(공개, 켜짐시험.인수, "1.2.3"));
-            Assert.Equal(켜짐시험.맞음, 실행(공개, 켜짐시험.인수, "1.2.3", 맞는쪽지));
-            Assert.Equal(켜짐시험.판다름, 실행(공개, 켜짐시험.인수, "1.2.4"));
-            Assert.Equal(켜짐시험.판다름, 실행(공개, 켜짐시험.인수));
+            Assert.Equal(켜짐시험.맞음, 실행(도우미.공개열쇠, 켜짐시험.인수, "1.2.3"));
+            Assert.Equal(켜짐시험.맞음, 실행(도우미.공개열쇠, 켜짐시험.인수, "1.2.3", 맞는쪽지));
+            Assert.Equal(켜짐시험.판다름, 실행(도우미.공개열쇠, 켜짐시험.인수, "1.2.4"));
+            Assert.Equal(켜짐시험.판다름, 실행(도우미.공개열쇠, 켜짐시험.인수));
             Assert.Equal(켜짐시험.열쇠문제, 실행(RSA.Create(1024).ToXmlString(false), 켜짐시험.인수, "1.2.3"));
             Assert.Equal(켜짐시험.열쇠문제, 실행("<RSAKeyValue>", 켜짐시험.인수, "1.2.3"));
-            Assert.Equal(켜짐시험.쪽지안맞음, 실행(공개, 켜짐시험.인수, "1.2.3", 딴쪽지));
-            Assert.Equal(켜짐시험.쪽지안맞음, 실행(공개, 켜짐시험.인수, "1.2.3", Path.Combine(폴더, "없다.json")));
+            Assert.Equal(켜짐시험.쪽지안맞음, 실행(도우미.공개열쇠, 켜짐시험.인수, "1.2.3", 딴쪽지));
+            Assert.Equal(켜짐시험.쪽지안맞음, 실행(도우미.공개열쇠, 켜짐시험.인수, "1.2.3", Path.Combine(폴더, "없다.json")));
         }
 
         // 일 10: 새 판으로 바꿔 넣기
