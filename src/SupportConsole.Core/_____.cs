@@ -105,7 +105,7 @@ namespace SupportConsole.Core
         {
             try
             {
-                var psi = new ProcessStartInfo(exe, 새판인수 + " " + (string.IsNullOrEmpty(옛판) ? "?" : 옛판))
+                var psi = new ProcessStartInfo(exe, new[] { 새판인수, string.IsNullOrEmpty(옛판) ? "?" : 옛판 })
                 { UseShellExecute = false, CreateNoWindow = true };
                 psi.WorkingDirectory = Path.GetDirectoryName(exe) ?? "";
                 using (var 띄운것 = Process.Start(psi))

@@ -76,12 +76,13 @@ namespace SupportConsole.Core.Tests
         public void 곧바로_끝난_새판은_종료코드와_함께_까닭을_준다()
         {
             string 받은인수 = Path.Combine(폴더, "args");
-            string exe = 도우미.실행파일(Path.Combine(폴더, "console.exe"), "#!/bin/sh\necho \"$@\" > '" + 받은인수 + "'\nexit 7\n");
+            string exe = 도우미.실행파일(Path.Combine(폴더, "console.exe"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + 받은인수 + "'\nexit 7\n");
+            string 옛판 = Path.Combine(폴더, "원격 지원", "console.exe.old");
 
-            string 까닭 = 새판바꾸기.띄우기(exe, "1.2.3");
+            string 까닭 = 새판바꾸기.띄우기(exe, 옛판);
 
             Assert.Contains("종료 코드 7", 까닭);
-            Assert.Equal("1.2.3", 새판바꾸기.새판으로켜졌나(File.ReadAllText(받은인수).Split(' ', StringSplitOptions.TrimEntries)));
+            Assert.Equal(옛판, 새판바꾸기.새판으로켜졌나(File.ReadAllLines(받은인수)));
             Assert.Null(새판바꾸기.새판으로켜졌나(new[] { 새판바꾸기.새판인수 }));
             Assert.Null(새판바꾸기.새판으로켜졌나(null));
         }
