@@ -84,12 +84,12 @@ namespace SupportConsole.Core
 
         // ── 열쇠(key=) 꼴은 해석하지 않고 글자로만 가른다 ──
         // 44글자: 앞 43글자는 A-Z, a-z, 0-9, +, / 이고 맨 끝 하나는 '=' 이다.
-        private const int RSA함 = 44;
+        private const int 열쇠길이 = 44;
         private static bool 열쇠꼴인가(string 열쇠)
         {
-            if (열쇠 == null || 열쇠.Length != RSA함) return false;
-            if (열쇠[RSA함 - 1] != '=') return false;
-            for (int i = 0; i < RSA함 - 1; i++)
+            if (열쇠 == null || 열쇠.Length != 열쇠길이) return false;
+            if (열쇠[열쇠길이 - 1] != '=') return false;
+            for (int i = 0; i < 열쇠길이 - 1; i++)
             {
                 char ch = 열쇠[i];
                 bool 글자 = (ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9');
@@ -158,8 +158,8 @@ namespace SupportConsole.Core
             try
             {
                 if (string.IsNullOrWhiteSpace(폴더) || !Directory.Exists(폴더)) return;
-                foreach (var even in Directory.GetFiles(폴더, "*.exe"))
-                    if (IsBundledLauncher(even)) 넣기(even, 찾은것, 이미넣음);
+                foreach (var 파일 in Directory.GetFiles(폴더, "*.exe"))
+                    if (IsBundledLauncher(파일)) 넣기(파일, 찾은것, 이미넣음);
             }
             catch (Exception) { } // 못 보면 그 폴더는 건너뜀
         }

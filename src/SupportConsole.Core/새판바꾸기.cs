@@ -85,7 +85,7 @@ namespace SupportConsole.Core
         /// <summary>남은 옛 판 파일들을 치운다.</summary>
         public static int 옛파일지우기(string 지금exe)
         {
-            int 치운_amount = 0;
+            int 치운수 = 0;
             try
             {
                 string 폴더 = Path.GetDirectoryName(지금exe);
@@ -94,11 +94,11 @@ namespace SupportConsole.Core
                 {
                     string 끝줄 = Path.GetFileName(파일).Substring(이름.Length);
                     if (끝줄.Length > 0 && !숫자뿐인가(끝줄)) continue;
-                    if (숨긴채지우기(파일)) 치운_amount++;
+                    if (숨긴채지우기(파일)) 치운수++;
                 }
             }
             catch (Exception) { }
-            return 치운_amount;
+            return 치운수;
         }
 
         public static string 띄우기(string exe, string 옛판)
@@ -146,8 +146,8 @@ namespace SupportConsole.Core
         {
             try
             {
-                FileAttributes 맥 = File.GetAttributes(파일);
-                if ((맥 & FileAttributes.ReadOnly) != 0) File.SetAttributes(파일, 맥 & ~FileAttributes.ReadOnly);
+                FileAttributes 속성 = File.GetAttributes(파일);
+                if ((속성 & FileAttributes.ReadOnly) != 0) File.SetAttributes(파일, 속성 & ~FileAttributes.ReadOnly);
                 File.Delete(파일);
                 return true;
             }

@@ -27,14 +27,14 @@ namespace SupportConsole.Core
         {
             try
             {
-                string 시본 = args != null && args.Length > 1 ? (args[1] ?? "").Trim() : "";
-                if (시본.Length == 0 || !string.Equals(시본, 내판, StringComparison.Ordinal))
+                string 시험판 = args != null && args.Length > 1 ? (args[1] ?? "").Trim() : "";
+                if (시험판.Length == 0 || !string.Equals(시험판, 내판, StringComparison.Ordinal))
                     return 판다름;
                 if (!열쇠가읽히나(공개열쇠)) return 열쇠문제;
 
                 // 도장이 틀린 쪽지는 반드시 거절돼야 한다.
-                string 난쪽지 = "{\"version\":\"1.0.0\",\"size\":1,\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"sig\":\"AAAA\"}";
-                if (쪽지읽기(난쪽지, 공개열쇠) != null) return 열쇠문제;
+                string 틀린쪽지 = "{\"version\":\"1.0.0\",\"size\":1,\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"sig\":\"AAAA\"}";
+                if (쪽지읽기(틀린쪽지, 공개열쇠) != null) return 열쇠문제;
 
                 if (args.Length > 2 && !쪽지가맞나(args[2], 내판, 내자리, 공개열쇠, 쪽지읽기))
                     return 쪽지안맞음;
