@@ -202,8 +202,7 @@ namespace SupportConsole.Core
             Action<long, long> 진행, CancellationToken 멈춤)
         {
             string 주소 = 받을주소(serverUrl);
-            string 확인줄 = "원격 프로그램을 자동으로 준비하지 못했습니다. 접속할 때 파일을 직접 고르시면 됩니다.";
-            if (주소.Length == 0 || 쪽지 == null) return Task.FromResult(받기결과.안됨(확인줄, "서버 주소나 판 쪽지가 없다"));
+            if (주소.Length == 0 || 쪽지 == null) return Task.FromResult(받기결과.안됨(문구.못받았다, "서버 주소나 판 쪽지가 없다"));
             return 받아서확인하기(주소, 받을자리(자료폴더),
                 쪽지.크기, 쪽지.지문, 진행, 멈춤);
         }
@@ -223,7 +222,7 @@ namespace SupportConsole.Core
                 using (var 답 = await http.GetAsync(주소, HttpCompletionOption.ResponseHeadersRead, 멈춤).ConfigureAwait(false))
                 {
                     if (!답.IsSuccessStatusCode)
-                        return 받기결과.안됨("원격 프로그램을 자동으로 준비하지 못했습니다. 접속할 때 파일을 직접 고르시면 됩니다.",
+                        return 받기결과.안됨(문구.못받았다,
                             "받기 실패 " + (int)답.StatusCode + " " + 주소);
 
                     long 전체 = 답.Content.Headers.ContentLength ?? -1L;
@@ -247,7 +246,7 @@ namespace SupportConsole.Core
                     long 받은크기 = -1;
                     try { 받은크기 = new FileInfo(임시).Length; } catch (Exception) { }
                     치우기(임시);
-                    var 결과 = 받기결과.안됨("원격 프로그램을 자동으로 준비하지 못했습니다. 접속할 때 파일을 직접 고르시면 됩니다.",
+                    var 결과 = 받기결과.안됨(문구.못받았다,
                         "받은 것이 확인한 파일과 다르다 (크기 " + 받은크기 + ", 기대 " + 기대크기 + ")");
                     결과.다른파일 = true;
                     return 결과;
@@ -262,12 +261,12 @@ namespace SupportConsole.Core
                 치우기(임시);
                 return 멈춤.IsCancellationRequested
                     ? 받기결과.안됨(null, "") // 창을 닫아 멈춤 — 조용히 멈춤
-                    : 받기결과.안됨("원격 프로그램을 자동으로 준비하지 못했습니다. 접속할 때 파일을 직접 고르시면 됩니다.", "받는 데 너무 오래 걸려 끊었다");
+                    : 받기결과.안됨(문구.못받았다, "받는 데 너무 오래 걸려 끊었다");
             }
             catch (Exception e)
             {
                 치우기(임시);
-                return 받기결과.안됨("원격 프로그램을 자동으로 준비하지 못했습니다. 접속할 때 파일을 직접 고르시면 됩니다.",
+                return 받기결과.안됨(문구.못받았다,
                     e.GetType().Name + ": " + (e.Message ?? "").Replace("\r\n", " ").Replace("\n", " "));
             }
         }

@@ -22,7 +22,7 @@ namespace SupportConsole.Ui
             foreach (var ch in s)
             {
                 if (ch >= '0' && ch <= '9') sb.Append(ch);
-                else if (ch >= '０' && ch <= '９') sb.Append((char)('0' + (ch - '０')));
+                else if (ch >= 전각0 && ch <= 전각9) sb.Append((char)('0' + (ch - 전각0)));
             }
             return sb.ToString();
         }
